@@ -101,7 +101,7 @@ namespace steamcmdplugin
 
             int rec = reader.ReadInt32();
 
-            if (rec != 0)
+            if (rec == -1)
             {
                 playerResponse =  new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0x41, 0x01, 0x01, 0x01, 0x01 };
             }

@@ -1,5 +1,6 @@
 using ModuleShared;
 using ModuleShared.Web;
+using System.Threading.Tasks;
 
 namespace steamcmdplugin
 {
@@ -8,6 +9,7 @@ namespace steamcmdplugin
         private readonly IRunningTasksManager taskMgr;
         private readonly ILogger log;
         private readonly Steamcmdhelper app;
+        private readonly WorkshopBrowserProxy workshop = new WorkshopBrowserProxy();
 
         public WebMethods(IRunningTasksManager taskMgr, ILogger log, Steamcmdhelper app)
         {
@@ -36,6 +38,13 @@ namespace steamcmdplugin
         public void CancelSteamGuard()
         {
             app.CancelSteamGuard();
+        }
+
+        [JSONMethod]
+        [RequiresPermissions(new string[] { "Core.AppManagement.UpdateApplication" })]
+        public Task<string> BrowseWorkshop(string queryString)
+        {
+            return workshop.Browse(queryString);
         }
     }
 }
