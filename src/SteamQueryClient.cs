@@ -41,7 +41,7 @@ namespace steamcmdplugin
 
             try
             {
-                UdpReceiveResult res = await client.ReceiveAsync();
+                UdpReceiveResult res = await client.ReceiveAsync().WaitAsync(TimeSpan.FromMilliseconds(client.Client.ReceiveTimeout));
 
                 //Check to see if we need to deal with a challenge!
                 if (res.Buffer.Length == 9 && res.Buffer[4] == 0x41)
@@ -64,7 +64,7 @@ namespace steamcmdplugin
 
                     await client.SendAsync(bytes2, bytes2.Length);
 
-                    res = await client.ReceiveAsync();
+                    res = await client.ReceiveAsync().WaitAsync(TimeSpan.FromMilliseconds(client.Client.ReceiveTimeout));
                 }
 
                 SteamQueryResponse.TryParse(res.Buffer, out SteamQueryResponse response);

@@ -91,15 +91,21 @@ namespace steamcmdplugin
             IRunningTask task = tasks.CreateTask($"Updating app {appId} via SteamCMD");
             string output;
             int retries = 0;
-            do
+            try
             {
-                output = await RunSteamCMD(task, "+runscript", scriptPath);
+                do
+                {
+                    output = await RunSteamCMD(task, "+runscript", scriptPath);
+                }
+                while (output.Contains($"Error! App '{appId}' state is 0x") && update.AutomaticallyRetryOnFailure && retries++ < update.AutomaticRetryLimit);
             }
-            while (output.Contains($"Error! App '{appId}' state is 0x") && update.AutomaticallyRetryOnFailure && retries++ < update.AutomaticRetryLimit);
-            task.End();
+            finally
+            {
+                task.End();
 
-            if (!update.KeepSteamCMDScripts)
-                File.Delete(scriptPath);
+                if (!update.KeepSteamCMDScripts)
+                    File.Delete(scriptPath);
+            }
             LoadApps(info.IsShared);
 
             return output.Contains($"Success! App '{appId}' fully installed.")

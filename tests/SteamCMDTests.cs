@@ -162,6 +162,11 @@ namespace steamcmdplugin.Tests
             Assert.Contains("set_download_throttle 8000\n", File.ReadAllText(script));
             Assert.Contains("app_update 740 -beta beta -betapassword secret\n", File.ReadAllText(script));
             Assert.DoesNotContain("UpdateAvailable raised", await Run("CheckForUpdates"));
+
+            File.Delete(Path.Combine(instance, "steamcmd/steamcmd.sh"));
+            update.KeepSteamCMDScripts = false;
+            Assert.Matches(@"\[Task\] .*740.*: done\nupdate failed: ", await Run("update 740"));
+            Assert.False(File.Exists(script));
         }
     }
 }

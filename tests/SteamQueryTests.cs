@@ -30,6 +30,8 @@ namespace steamcmdplugin.Tests
 
             server.Shutdown();
             Assert.Null(await SteamQueryClient.GetServerInfo(IPAddress.Loopback, 27215));
+            using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 27215));
+            Assert.Null(await SteamQueryClient.GetServerInfo(IPAddress.Loopback, 27215).WaitAsync(TimeSpan.FromSeconds(30)));
         }
 
         [Fact]
