@@ -68,7 +68,6 @@ namespace steamcmdplugin
                     if (data.Buffer.Length < 5) continue;
                     using MemoryStream ms = new MemoryStream(data.Buffer);
                     using BinaryReader reader = new BinaryReader(ms);
-                    using StreamReader sr = new StreamReader(ms, System.Text.Encoding.UTF8);
 
                     reader.ReadBytes(4);
                                     
@@ -134,7 +133,7 @@ namespace steamcmdplugin
                 GameName = "CaldaNix AMP Sleep Mode",
                 ServerFolder = "cstrike",
                 GameServerGameID = 0,
-                GameServerPortNumber = (short)27016,
+                GameServerPortNumber = 27016,
                 GameServerSteamID = 0,
                 IsPrivateServer = false,
                 IsVACSecured = true,
